@@ -8,8 +8,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using DSkin;
-using LibEDOCScan.Control.Resources;
 using Melvenor.ScanApp.Data;
 using Melvenor.ScanApp.Ex;
 using Melvenor.ScanApp.Ex.Image;
@@ -267,10 +265,9 @@ namespace Melvenor.ScanApp
                     if (Sd.IsPreview)
                     {
                         var bmpObj = new Bitmap(path).Clone() as Bitmap;
-                        // Integer division, so zoomRate is 0 whenever the page is larger than the
-                        // view in either direction. Example: a view 800 wide and a page 2480 wide
-                        // gives 0.
-                        var zoomRate = Math.Min(StaticData.Size.Width / bmpObj.Width, StaticData.Size.Height / bmpObj.Height);
+                        // The page is scaled to fit the view. Example: a view 800 wide and a page
+                        // 2480 wide gives about 0.32.
+                        var zoomRate = Math.Min((double)StaticData.Size.Width / bmpObj.Width, (double)StaticData.Size.Height / bmpObj.Height);
                         if (zoomRate >= 1)
                         {
                             StaticData._ViewBitmap = bmpObj;
@@ -491,7 +488,7 @@ namespace Melvenor.ScanApp
             var bmi = new NativeMethods.BITMAPINFOHEADER();
             var rect = new Rectangle();
             LogHelper.Init().WriterLog("GetPixelInfo,start");
-            var lNumColors = 0;
+            long lNumColors = 0;
 
             try
             {
@@ -520,9 +517,8 @@ namespace Melvenor.ScanApp
                 // The pixel bits start after the header and the colour table, 4 bytes per entry,
                 // so the result is the header address plus biSize plus 4 times the colour count.
                 // Example: an 8-bit image with biClrUsed 0 has 256 entries, so the offset is 1024
-                // + 40 = 1064 bytes. The address is held in an int, so it only fits where the
-                // pointer fits in 32 bits.
-                lNumColors = lNumColors * 4 + bmi.biSize + (int)bmpptr;
+                // + 40 = 1064 bytes. The address is computed in 64 bits.
+                lNumColors = lNumColors * 4 + bmi.biSize + (long)bmpptr;
             }
             catch (Exception ex)
             {
