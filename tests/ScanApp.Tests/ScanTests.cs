@@ -53,14 +53,15 @@ namespace Melvenor.ScanApp.Tests
         }
 
         [Theory]
-        [InlineData(1, 128, PixelFormat.Format8bppIndexed, 100)]
-        [InlineData(2, 150, PixelFormat.Format1bppIndexed, 0)]
-        [InlineData(2, 90, PixelFormat.Format1bppIndexed, 255)]
-        public void DisplayColorAndThresholdSetTheSavedColours(int displayColor, int fz, PixelFormat format, int left)
+        [InlineData(1, 1, 128, PixelFormat.Format8bppIndexed, 100)]
+        [InlineData(1, 2, 150, PixelFormat.Format1bppIndexed, 0)]
+        [InlineData(1, 2, 90, PixelFormat.Format1bppIndexed, 255)]
+        [InlineData(2, 2, 150, PixelFormat.Format24bppRgb, 0)]
+        public void DisplayColorAndThresholdSetTheSavedColours(int fileFormat, int displayColor, int fz, PixelFormat format, int left)
         {
             Page("1.bmp", 40, 30, (x, y) => x < 20 ? Color.FromArgb(100, 100, 100) : Color.FromArgb(200, 200, 200));
 
-            Scan(Open(sd => { sd.Format = 1; sd.DisplayColor = displayColor; sd.FZ = fz; }));
+            Scan(Open(sd => { sd.Format = fileFormat; sd.DisplayColor = displayColor; sd.FZ = fz; }));
 
             using (var saved = SavedPage())
             {

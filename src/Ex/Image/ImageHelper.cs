@@ -150,7 +150,7 @@ namespace Melvenor.ScanApp.Ex.Image
             {
                 bmp.Save(path, format);
             }
-            catch (ExternalException) when (format.Equals(ImageFormat.Tiff))
+            catch (NotImplementedException)
             {
                 // libgdiplus writes no indexed TIFF: the same grey levels are written as 24 bits.
                 using (var rgb = Edit24(bmp, null))
