@@ -211,14 +211,16 @@ namespace Melvenor.ScanApp.Tests
             form.EventList.Items.Clear();
             form.ScanButton.PerformClick();
             var watch = Stopwatch.StartNew();
-            var done = TimeSpan.FromSeconds(seconds);
-            while (watch.Elapsed < done)
+            var end = TimeSpan.FromSeconds(seconds);
+            var ended = false;
+            while (watch.Elapsed < end)
             {
                 Application.DoEvents();
                 Thread.Sleep(10);
-                if (done.TotalSeconds == seconds && form.EventList.Items.Cast<string>().Any(e => e == "finish" || e.StartsWith("exit")))
+                if (!ended && form.EventList.Items.Cast<string>().Any(e => e == "finish" || e.StartsWith("exit")))
                 {
-                    done = watch.Elapsed + TimeSpan.FromSeconds(1);
+                    ended = true;
+                    end = watch.Elapsed + TimeSpan.FromSeconds(1);
                 }
             }
             return form.EventList.Items.Cast<string>().ToList();
