@@ -7,6 +7,7 @@
  * hold them: a native transfer is the file without its 14-byte file header.
  */
 #include <dirent.h>
+#include <limits.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -101,17 +102,20 @@ static void load_pages(void)
         free(pages[--page_count]);
 }
 
-/* Reads the current page without its file header; NULL when it cannot be read. */
-static unsigned char *read_page(long *size)
+/* Reads at most limit bytes of the current page after its file header; NULL when it cannot be read. */
+static unsigned char *read_page(long limit)
 {
     FILE *file = fopen(pages[page], "rb");
     unsigned char *dib = NULL;
+    long size;
     if (!file)
         return NULL;
     fseek(file, 0, SEEK_END);
-    *size = ftell(file) - 14;
+    size = ftell(file) - 14;
+    if (size > limit)
+        size = limit;
     fseek(file, 14, SEEK_SET);
-    if (*size > 40 && (dib = GlobalAlloc(0, *size)) && fread(dib, 1, *size, file) != (size_t)*size) {
+    if (size >= 40 && (dib = GlobalAlloc(0, size)) && fread(dib, 1, size, file) != (size_t)size) {
         free(dib);
         dib = NULL;
     }
@@ -124,7 +128,6 @@ static uint16_t fail(uint16_t cc) { condition = cc; return TWRC_FAILURE; }
 uint16_t DSM_Entry(TW_IDENTITY *origin, TW_IDENTITY *dest, uint32_t dg, uint16_t dat, uint16_t msg, void *data)
 {
     struct stat st;
-    long size;
     if (dat == DAT_STATUS && msg == MSG_GET) {
         ((TW_STATUS *)data)->ConditionCode = condition;
         return TWRC_SUCCESS;
@@ -189,7 +192,7 @@ uint16_t DSM_Entry(TW_IDENTITY *origin, TW_IDENTITY *dest, uint32_t dg, uint16_t
     if (dat == DAT_IMAGEINFO && msg == MSG_GET) {
         TW_IMAGEINFO *info = data;
         int32_t *header;
-        unsigned char *dib = read_page(&size);
+        unsigned char *dib = read_page(40);
         if (!dib)
             return fail(TWCC_BUMMER);
         header = (int32_t *)dib;
@@ -206,7 +209,7 @@ uint16_t DSM_Entry(TW_IDENTITY *origin, TW_IDENTITY *dest, uint32_t dg, uint16_t
         return TWRC_SUCCESS;
     }
     if (dat == DAT_IMAGENATIVEXFER && msg == MSG_GET) {
-        unsigned char *dib = read_page(&size);
+        unsigned char *dib = read_page(LONG_MAX);
         if (!dib)
             return fail(TWCC_BUMMER);
         *(void **)data = dib;
