@@ -105,8 +105,8 @@ namespace Melvenor.ScanApp
                                     // branch reads only cbData and lpData.
                                     cpd.dwData = 100;
                                     cpd.cbData = data.Length;
-                                    // Both blocks from AllocHGlobal are never freed in this
-                                    // method.
+                                    // Both blocks from AllocHGlobal are freed by the receiving
+                                    // branch once it has read them.
                                     cpd.lpData = Marshal.AllocHGlobal(data.Length);
                                     Marshal.Copy(data, 0, cpd.lpData, data.Length);
                                     //把cpd 转化为IntPtr 类型
@@ -115,14 +115,19 @@ namespace Melvenor.ScanApp
                                     Marshal.StructureToPtr(cpd, lParam, true);
                                     LogHelper.Init().WriterLog("TransferPictures ok1");
                                     //直接向操作系统发送消息不等待，消息内容lParam，消息名称1040，wParam（） 向固定hWND发送消息
+                                    Interlocked.Increment(ref pendingBatches);
                                     PostMessage((IntPtr) myHandle, (0x0400 + 16), (0x10), lParam);
                                     // The pause spaces the posted batches before the next transfer
                                     // is pulled.
                                     Thread.Sleep(500);
                                 }
 
-                                // Sd.isPdf is set by ImageProcess when the format is PDF, so this
-                                // check depends on pages already processed during this scan.
+                                // Sd.isPdf is set by ImageProcess when the format is PDF, so the
+                                // check waits until every posted batch has been processed.
+                                while (Volatile.Read(ref pendingBatches) > 0)
+                                {
+                                    Thread.Sleep(100);
+                                }
                                 if (Sd.isPdf)
                                 {
                                     if(Sd.IsInsertToOnePdf && !Sd.IsPreview)
@@ -146,7 +151,9 @@ namespace Melvenor.ScanApp
                                 PassDataBetweenForm(this, new PassDataEventArgs("finish"));
 
                                 LogHelper.Init().WriterLog("TransferReady:EndingScan");
-                                EndingScan();
+                                // The message filter belongs to the window's thread, so it is
+                                // removed there.
+                                uiContext.Post(o => EndingScan(), null);
 
                                 LogHelper.Init().WriterLog("TransferReady:CloseSrc");
                                 // CloseSrc runs on a further task and is not awaited, so this task
@@ -158,6 +165,9 @@ namespace Melvenor.ScanApp
                             catch (Exception ex)
                             {
                                 LogHelper.Init().WriterLog("TransferReady error" + ex.StackTrace);
+                                PassDataBetweenForm(this, new PassDataEventArgs("error"));
+                                uiContext.Post(o => EndingScan(), null);
+                                tw.CloseSrc();
                             }
                         }, Handle);
                         break;
@@ -169,10 +179,16 @@ namespace Melvenor.ScanApp
                         var bytes = new byte[rev.cbData];
                         //将数据从rev.lpData 放到byte 数组中
                         Marshal.Copy(rev.lpData, bytes, 0, bytes.Length);
+                        Marshal.FreeHGlobal(rev.lpData);
+                        Marshal.FreeHGlobal(m.LParam);
                         var state = Deserialize(bytes);
-                        // Page processing runs on a worker task, so the message loop is not
-                        // blocked while images are saved.
-                        Task.Factory.StartNew(myState =>  ImageProcess(myState), state);
+                        // Page processing runs on worker tasks, so the message loop is not
+                        // blocked while images are saved; each batch waits for the one before.
+                        imageProcessTask = imageProcessTask.ContinueWith((task, myState) =>
+                        {
+                            ImageProcess(myState);
+                            Interlocked.Decrement(ref pendingBatches);
+                        }, state);
                         LogHelper.Init().WriterLog("DoImageProcess end");
                         break;
                     case TwainCommand.DeviceEvent:
@@ -264,7 +280,11 @@ namespace Melvenor.ScanApp
 
                     if (Sd.IsPreview)
                     {
-                        var bmpObj = new Bitmap(path).Clone() as Bitmap;
+                        Bitmap bmpObj;
+                        using (var fileBmp = new Bitmap(path))
+                        {
+                            bmpObj = fileBmp.Clone() as Bitmap;
+                        }
                         // The page is scaled to fit the view. Example: a view 800 wide and a page
                         // 2480 wide gives about 0.32.
                         var zoomRate = Math.Min((double)StaticData.Size.Width / bmpObj.Width, (double)StaticData.Size.Height / bmpObj.Height);
@@ -275,8 +295,8 @@ namespace Melvenor.ScanApp
                         else
                         {
                             StaticData._ViewBitmap = new Bitmap(ImageHelper.ResizeImageByPercent(bmpObj, zoomRate));
+                            bmpObj.Dispose();
                         }
-                        bmpObj.Dispose();
                     }
                     GC.Collect();
 
@@ -580,6 +600,13 @@ namespace Melvenor.ScanApp
 
         private int msgfilterCounter;
 
+        private readonly SynchronizationContext uiContext = SynchronizationContext.Current;
+
+        // Static like Sd, which every page batch works on.
+        private static Task imageProcessTask = Task.CompletedTask;
+
+        private static int pendingBatches;
+
         #endregion
 
         #region 事件
@@ -706,11 +733,12 @@ namespace Melvenor.ScanApp
         /// </summary>
         public void StartScan(ScanData sd)
         {
-            // The page counter and the PDF page list are reset for each new scan, so file suffixes
-            // begin again at 1.
+            // The page counter, the PDF page list and the PDF flag are reset for each new scan, so
+            // file suffixes begin again at 1.
             Sd = sd;
             Sd.listPDFFiles.Clear();
             Sd.countImages = 0;
+            Sd.isPdf = false;
             try
             {
                 if (!Scanning(sd))

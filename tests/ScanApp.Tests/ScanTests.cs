@@ -111,10 +111,12 @@ namespace Melvenor.ScanApp.Tests
             }
         }
 
-        [Fact]
-        public void PreviewOfALargePageIsScaledIntoTheViewAndNotSaved()
+        [Theory]
+        [InlineData(2000, 20)]
+        [InlineData(40, 30)]
+        public void PreviewIsFittedIntoTheViewAndNotSaved(int width, int height)
         {
-            Page("1.bmp", 2000, 20, (x, y) => Color.Gray);
+            Page("1.bmp", width, height, (x, y) => Color.Gray);
 
             var events = Scan(Open(sd => sd.IsPreview = true));
 
@@ -156,12 +158,17 @@ namespace Melvenor.ScanApp.Tests
         {
             for (var i = 1; i <= 3; i++)
             {
-                Page(i + ".bmp", 40, 30, (x, y) => Color.Yellow);
+                Page(i + ".bmp", 1200, 1200, (x, y) => Color.Yellow);
             }
 
-            Scan(Open(sd => { sd.Format = 3; sd.SaveToOnePdfChecked = saveToOnePdf; sd.IsInsertToOnePdf = true; }));
+            var form = Open(sd => { sd.Format = 3; sd.SD = 50; sd.SaveToOnePdfChecked = saveToOnePdf; sd.IsInsertToOnePdf = true; });
+            Scan(form);
 
             Assert.Equal(3, PdfPages());
+
+            form.Settings.Format = 0;
+            Assert.Contains("image", Scan(form));
+            Assert.Equal(3, Directory.GetFiles(images, "*.jpg").Length);
         }
 
         [Fact]
