@@ -158,6 +158,13 @@ namespace Melvenor.ScanApp.Ex.Image
                     rgb.Save(path, format);
                 }
             }
+            finally
+            {
+                if (bmp != b)
+                {
+                    bmp.Dispose();
+                }
+            }
         }
 
         /// <summary>
