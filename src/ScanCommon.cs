@@ -15,8 +15,6 @@ using Melvenor.ScanApp.Ex.SM;
 
 namespace Melvenor.ScanApp
 {
-    #region src code
-
     internal class ScanCommon : IMessageFilter
     {
         #region IMessageFilter的实现
@@ -946,6 +944,4 @@ namespace Melvenor.ScanApp
             return bmp;
         }
     }
-
-    #endregion
 }
