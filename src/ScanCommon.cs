@@ -42,7 +42,7 @@ namespace Melvenor.ScanApp
                 {
                     //接受扫描的图片数据
                     LogHelper.Init().WriterLog(" TwainCommand.DoImageProcess");
-                    cmd = (TwainCommand)1040;
+                    cmd = TwainCommand.DoImageProcess;
                 }
                 else
                 {
@@ -169,7 +169,7 @@ namespace Melvenor.ScanApp
                             }
                         }, Handle);
                         break;
-                    case (TwainCommand)1040:
+                    case TwainCommand.DoImageProcess:
                         LogHelper.Init().WriterLog("DoImageProcess");
                         Application.DoEvents();
                         //从COPYDATASTRUCT m.LParam的IntPtr类型转化为COPYDATASTRUCT 类型

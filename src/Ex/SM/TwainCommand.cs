@@ -1,7 +1,8 @@
 namespace Melvenor.ScanApp.Ex.SM
 {
     /// <summary>
-    /// What a window message means to the TWAIN source (1040 is kept free for ScanCommon's own message).
+    /// What a window message means to the TWAIN source, or to ScanCommon, whose own message 1040
+    /// (WM_USER + 16) carries a batch of pages.
     /// </summary>
     public enum TwainCommand
     {
@@ -10,6 +11,7 @@ namespace Melvenor.ScanApp.Ex.SM
         TransferReady = 1,
         CloseRequest = 2,
         CloseOk = 3,
-        DeviceEvent = 4
+        DeviceEvent = 4,
+        DoImageProcess = 1040
     }
 }
