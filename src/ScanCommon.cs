@@ -273,8 +273,7 @@ namespace Melvenor.ScanApp
                     }
 
                     LogHelper.Init().WriterLog("ImageProcess:imageListAddFile ");
-                    var impera = new PassDataEventArgs("imageListAddFile", path);
-                    PassDataBetweenForm(this, impera);
+                    PassDataBetweenForm(this, new PassDataEventArgs("imageListAddFile", path));
 
                     if (Sd.IsPreview)
                     {
@@ -298,8 +297,7 @@ namespace Melvenor.ScanApp
                     }
                     GC.Collect();
 
-                    var ev = new PassDataEventArgs("info");
-                    PassDataBetweenForm(this, ev);
+                    PassDataBetweenForm(this, new PassDataEventArgs("info"));
 
                     LogHelper.Init().WriterLog($"fileName:{path}");
                     var srcBmp = new Bitmap(path);
@@ -458,38 +456,32 @@ namespace Melvenor.ScanApp
                     }
                 }
 
-                var imgObj = new PassDataEventArgs("image", bitmap);
-                PassDataBetweenForm(this, imgObj);
+                PassDataBetweenForm(this, new PassDataEventArgs("image", bitmap));
                 LogHelper.Init().WriterLog($"ImageProcess:end");
             }
             catch (OutOfMemoryException ex)
             {
-                var imgObj = new PassDataEventArgs("exOut");
-                PassDataBetweenForm(this, imgObj);
+                PassDataBetweenForm(this, new PassDataEventArgs("exOut"));
                 LogHelper.Init().WriterErrorLog(ex.ToString());
             }
             catch (NullReferenceException ex)
             {
-                var imgObj = new PassDataEventArgs("exOut");
-                PassDataBetweenForm(this, imgObj);
+                PassDataBetweenForm(this, new PassDataEventArgs("exOut"));
                 LogHelper.Init().WriterErrorLog(ex.ToString());
             }
             catch (ArgumentException ex)
             {
-                var imgObj = new PassDataEventArgs("exOutNoFile");
-                PassDataBetweenForm(this, imgObj);
+                PassDataBetweenForm(this, new PassDataEventArgs("exOutNoFile"));
                 LogHelper.Init().WriterErrorLog(ex.ToString());
             }
             catch (ExternalException ex)
             {
-                var imgObj = new PassDataEventArgs("exOutDataError");
-                PassDataBetweenForm(this, imgObj);
+                PassDataBetweenForm(this, new PassDataEventArgs("exOutDataError"));
                 LogHelper.Init().WriterErrorLog(ex.ToString());
             }
             catch (Exception ex)
             {
-                var imgObj = new PassDataEventArgs("inError");
-                PassDataBetweenForm(this, imgObj);
+                PassDataBetweenForm(this, new PassDataEventArgs("inError"));
                 LogHelper.Init().WriterErrorLog(ex.ToString());
             }
 
@@ -744,23 +736,20 @@ namespace Melvenor.ScanApp
                     LogHelper.Init().WriterLog("Scanning： false");
                     var ms = tw.ShowMessage();
                     tw.CloseSrc();
-                    var mesb = new PassDataEventArgs("exit", ms);
-                    PassDataBetweenForm(this, mesb);
+                    PassDataBetweenForm(this, new PassDataEventArgs("exit", ms));
 
                     GC.Collect();
                 }
                 else
                 {
-                    var er = new PassDataEventArgs("success");
-                    PassDataBetweenForm(this, er);
+                    PassDataBetweenForm(this, new PassDataEventArgs("success"));
                 }
             }
             catch (Exception ex)
             {
                 EndingScan();
                 LogHelper.Init().WriterLog(ex.ToString());
-                var msgObj = new PassDataEventArgs("error");
-                PassDataBetweenForm(this, msgObj);
+                PassDataBetweenForm(this, new PassDataEventArgs("error"));
             }
         }
 
