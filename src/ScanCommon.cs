@@ -35,7 +35,7 @@ namespace Melvenor.ScanApp
                     LogHelper.Init().WriterLog(" PreFilterMessage");
                     msgfilterCounter = 1;
                 }
-                var cmd = TwainCommand.Null;
+                TwainCommand cmd;
 
                 //消息名称：WM_USER + 16
                 if (m.Msg == 1040)
@@ -108,8 +108,7 @@ namespace Melvenor.ScanApp
                                     cpd.lpData = Marshal.AllocHGlobal(data.Length);
                                     Marshal.Copy(data, 0, cpd.lpData, data.Length);
                                     //把cpd 转化为IntPtr 类型
-                                    var lParam = IntPtr.Zero;
-                                    lParam = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(COPYDATASTRUCT)));
+                                    var lParam = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(COPYDATASTRUCT)));
                                     Marshal.StructureToPtr(cpd, lParam, true);
                                     LogHelper.Init().WriterLog("TransferPictures ok1");
                                     //直接向操作系统发送消息不等待，消息内容lParam，消息名称1040，wParam（） 向固定hWND发送消息
@@ -224,7 +223,6 @@ namespace Melvenor.ScanApp
                 var fileNames = new List<string>();
                 for (var i = 0; i < lstPtr.Count; i++)
                 {
-                    string path = null;
                     //生成唯一的图片名称（指的是单次扫描结果的图片名称）
                     StaticData.ImageFileName = DateTime.Now.ToString("yyyyMMddHHmmss");
                     
@@ -237,7 +235,7 @@ namespace Melvenor.ScanApp
 
                     //生成图片的存储路径
                     StaticData.ImageFilePath = StaticData.TempDataFolder + StaticData.ImageFileName + ".bmp";
-                    path = StaticData.ImageFilePath;
+                    var path = StaticData.ImageFilePath;
 
                     var sourcePtr = (IntPtr)lstPtr[i];
 
@@ -373,7 +371,7 @@ namespace Melvenor.ScanApp
                                 break;
                             case 3:
                                 Sd.isPdf = true;                                
-                                string tmpFileName1 = null;
+                                string tmpFileName1;
                                 if (Sd.DisplayColor == 2)
                                 {                                    
                                     tmpFileName1 = StaticData.TempDataFolder + StaticData.ImageFileName + ".png";
@@ -502,7 +500,6 @@ namespace Melvenor.ScanApp
 
             try
             {
-                bmi = new NativeMethods.BITMAPINFOHEADER();
                 Marshal.PtrToStructure(bmpptr, bmi);
 
                 rect.X = rect.Y = 0;
@@ -657,7 +654,6 @@ namespace Melvenor.ScanApp
         public object Deserialize(byte[] data)
         {
             var ms = new MemoryStream(data);
-            data = null;
             var br = new BinaryReader(ms);
             var count = br.ReadInt32();
             var list = new ArrayList();
@@ -778,7 +774,7 @@ namespace Melvenor.ScanApp
                 var useKLGamma = bmp.Width * bmp.Height < StaticData.SMSize;
                 Bitmap bmp1 = null, bmp2 = null;
                 LogHelper.Init().WriteDetailLog("ConvImageCom KiLighten start");
-                bmp1 = ImageHelper.KiLighten(bmp1 ?? bmp, Sd.LD);
+                bmp1 = ImageHelper.KiLighten(bmp, Sd.LD);
                 LogHelper.Init().WriteDetailLog("ConvImageCom KiLighten end");
 
                 LogHelper.Init().WriteDetailLog("ConvImageCom KiContrast start");
