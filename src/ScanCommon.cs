@@ -360,7 +360,7 @@ namespace Melvenor.ScanApp
 
                             case 1:
                                 tmpFileName = StaticData.ImageFolder + StaticData.ImageFileName + ".bmp";
-                                ImageHelper.SaveBitmap(convBmp, StaticData.ImageFolder + StaticData.ImageFileName + ".bmp", ImageFormat.Bmp, Sd.DisplayColor);
+                                ImageHelper.SaveBitmap(convBmp, tmpFileName, ImageFormat.Bmp, Sd.DisplayColor);
                                 PassDataBetweenForm(this, new PassDataEventArgs("imageMailListAdd", tmpFileName));
                                 break;
 
@@ -455,7 +455,7 @@ namespace Melvenor.ScanApp
                 }
 
                 PassDataBetweenForm(this, new PassDataEventArgs("image", bitmap));
-                LogHelper.Init().WriterLog($"ImageProcess:end");
+                LogHelper.Init().WriterLog("ImageProcess:end");
             }
             catch (OutOfMemoryException ex)
             {
@@ -664,7 +664,7 @@ namespace Melvenor.ScanApp
             return list;
         }
 
-        [StructLayoutAttribute(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct COPYDATASTRUCT
         {
             public int dwData; //定义要传送的资料型态
